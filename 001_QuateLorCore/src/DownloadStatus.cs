@@ -1,0 +1,2 @@
+namespace QuateLor.Core;
+public enum DownloadStatus { Pending, InProgress, Completed, Cancelled, Failed, Blocked }
