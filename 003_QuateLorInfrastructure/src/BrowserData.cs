@@ -6,8 +6,8 @@ namespace QuateLor.Infrastructure;
 public static class ProfileStoragePaths
 {
     /// <summary>
-    /// Personal and Work live under the given root and are stable across calls; any other enum
-    /// value throws.
+    /// Personal and Work live under the given root and are stable across calls; the private
+    /// (Ephemeral, Incognito) profile gets a fresh temporary folder on each call.
     /// </summary>
     public static string Get(string root, BrowserProfileKind kind) => kind switch
     {
