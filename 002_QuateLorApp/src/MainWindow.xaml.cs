@@ -68,6 +68,9 @@ public sealed partial class MainWindow : Window
     private MainWindow(string? launchUrl)
     {
         activationUrl = launchUrl;
+#if DEBUG
+        developmentMode = true;
+#endif
         InitializeComponent();
         Title = "QuateLor";
         var windowId=Win32Interop.GetWindowIdFromWindow(WindowNative.GetWindowHandle(this));
@@ -371,7 +374,7 @@ public sealed partial class MainWindow : Window
         web.CoreWebView2.DocumentTitleChanged+=(s,e)=>tab.Header=web.CoreWebView2.DocumentTitle;
         web.CoreWebView2.FaviconChanged+=(s,e)=>DispatcherQueue.TryEnqueue(()=>RefreshTabIcon(tab,web));
         web.CoreWebView2.SourceChanged+=(s,e)=>{if(ActiveWebView==web)Address.Text=web.Source?.ToString()??"";};
-        web.CoreWebView2.NavigationStarting+=(s,e)=>{Loading.Visibility=Visibility.Visible;Status.Text=e.Uri.StartsWith("http://",StringComparison.OrdinalIgnoreCase)?"Not secure — HTTP":"Loading securely";};
+        web.CoreWebView2.NavigationStarting+=(s,e)=>{zoomLevels[web]=1;Loading.Visibility=Visibility.Visible;Status.Text=e.Uri.StartsWith("http://",StringComparison.OrdinalIgnoreCase)?"Not secure — HTTP":"Loading securely";};
         web.CoreWebView2.NavigationCompleted+=async(s,e)=>{
             Loading.Visibility=Visibility.Collapsed;
             Status.Text=e.IsSuccess?"Secure browsing boundary active":$"Navigation failed: {e.WebErrorStatus}";
@@ -569,9 +572,9 @@ public sealed partial class MainWindow : Window
     {
         var web=ActiveWebView?.CoreWebView2;if(web is null)return;
         zoomLevels[ActiveWebView!]=value;
-        // Zoom is applied through CSS on the current document, so a navigation drops it even
-        // though zoomLevels still holds the value. The invariant culture keeps the decimal
-        // separator a dot.
+        // Zoom is applied through CSS on the current document, so a navigation drops it and
+        // NavigationStarting sets the stored level back to 1. The invariant culture keeps the
+        // decimal separator a dot.
         await web.ExecuteScriptAsync($"document.documentElement.style.zoom='{value.ToString(System.Globalization.CultureInfo.InvariantCulture)}'");
         Status.Text=$"Zoom {value:P0}";
     }
@@ -638,16 +641,17 @@ public sealed partial class MainWindow : Window
     private void OpenCanvas()
     {
         AddBrowserTab("about:blank");
-        DispatcherQueue.TryEnqueue(async()=>
+        // AddBrowserTab registers and selects the new view before any await, so this is the canvas
+        // tab's view. The canvas is written into it once it has loaded about:blank, its first
+        // NavigationCompleted, whichever tab is active by then.
+        if(Tabs.SelectedItem is not TabViewItem tab||ActiveWebView is not { } web)return;
+        void WriteCanvas(WebView2 sender,CoreWebView2NavigationCompletedEventArgs args)
         {
-            // The wait gives the new tab time to initialise its core; if it is not ready by then,
-            // nothing is written. It also writes to whichever tab is active at that moment, which
-            // may not be the one just opened.
-            await Task.Delay(300);
-            if(ActiveWebView is not { CoreWebView2: not null } web)return;
+            web.NavigationCompleted-=WriteCanvas;
             web.NavigateToString("<!doctype html><html><head><meta charset='utf-8'><style>html,body{margin:0;height:100%;overflow:hidden;background:#f7f7f8;font-family:Segoe UI}.bar{height:54px;display:flex;align-items:center;gap:12px;padding:0 18px;background:white;border-bottom:1px solid #ddd}canvas{display:block;background:white;touch-action:none}button{border:1px solid #ddd;border-radius:10px;padding:8px 14px;background:white}</style></head><body><div class='bar'><b>Silo Canvas</b><input id='color' type='color' value='#202225'><input id='size' type='range' min='1' max='30' value='4'><button onclick='ctx.clearRect(0,0,c.width,c.height)'>Clear</button></div><canvas id='c'></canvas><script>const c=document.querySelector('canvas'),ctx=c.getContext('2d'),fit=()=>{c.width=innerWidth;c.height=innerHeight-55};fit();onresize=fit;let down=false;c.onpointerdown=e=>{down=true;ctx.beginPath();ctx.moveTo(e.offsetX,e.offsetY)};c.onpointermove=e=>{if(!down)return;ctx.strokeStyle=color.value;ctx.lineWidth=size.value;ctx.lineCap='round';ctx.lineTo(e.offsetX,e.offsetY);ctx.stroke()};onpointerup=()=>down=false</script></body></html>");
-            if(Tabs.SelectedItem is TabViewItem tab)tab.Header="Silo Canvas";Status.Text="Canvas ready";
-        });
+            tab.Header="Silo Canvas";Status.Text="Canvas ready";
+        }
+        web.NavigationCompleted+=WriteCanvas;
     }
     private void PrintPage(object s,RoutedEventArgs e)=>ActiveWebView?.CoreWebView2?.ShowPrintUI(CoreWebView2PrintDialogKind.Browser);
     private async void SavePdf(object s,RoutedEventArgs e)
