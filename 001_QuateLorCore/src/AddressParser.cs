@@ -22,7 +22,7 @@ public sealed class AddressParser(ISearchProvider searchProvider)
     public AddressParseResult Parse(string input)
     {
         var text = input.Trim();
-        var uri = IsWebUrl(text) ? new Uri(text) : ReadsAsHost(text) && IsWebUrl("https://" + text) ? new Uri("https://" + text) : null;
+        var uri = WebUrl(text) ?? (ReadsAsHost(text) ? WebUrl("https://" + text) : null);
         if (uri is null) return new(AddressKind.Search, searchProvider.BuildSearchUri(text), null);
         var file = uri.Segments[^1];
         return ExecutableExtensions.Any(x => file.EndsWith(x, StringComparison.OrdinalIgnoreCase))
@@ -30,12 +30,12 @@ public sealed class AddressParser(ISearchProvider searchProvider)
             : new(AddressKind.Url, uri, null);
     }
 
-    private static bool IsWebUrl(string text) =>
-        Uri.TryCreate(text, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+    private static Uri? WebUrl(string text) =>
+        Uri.TryCreate(text, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps) ? uri : null;
 
     private static bool ReadsAsHost(string text)
     {
-        if (text.Length == 0 || text.Any(char.IsWhiteSpace)) return false;
+        if (text.Any(char.IsWhiteSpace)) return false;
         var authority = text.Split('/', '?', '#')[0];
         var colon = authority.LastIndexOf(':');
         var host = colon < 0 ? authority : authority[..colon];

@@ -14,7 +14,6 @@ public partial class App : Application
     /// The repositories MainWindow resolves; set in OnLaunched before the first window opens.
     /// </summary>
     public static IServiceProvider Services { get; private set; } = null!;
-    private Window? window;
 
     public App()
     {
@@ -38,7 +37,6 @@ public partial class App : Application
             .AddSingleton<ISessionStore, SqliteSessionStore>()
             .AddSingleton<ISettingsRepository, SqliteSettingsRepository>()
             .BuildServiceProvider();
-        window = new MainWindow();
-        window.Activate();
+        new MainWindow().Activate();
     }
 }
