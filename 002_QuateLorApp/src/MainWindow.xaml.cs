@@ -270,10 +270,17 @@ public sealed partial class MainWindow : Window
             await settings.SetAsync(PersonalProfileId,"home_url",homeUrl);
         }
         else homeUrl=savedHome;
-        // A launch URL from the command line opens instead of the welcome page. It is passed
-        // through NormalizeUserFacingUrl so that a sign-in callback URL is not reopened.
-        if(activationUrl is not null)AddBrowserTab(NormalizeUserFacingUrl(activationUrl));
-        else AddBrowserTab(WelcomeUrl);
+        // A launch URL from the command line, or a popup's URL, opens alone instead of the saved
+        // session. It is passed through NormalizeUserFacingUrl so that a sign-in callback URL is
+        // not reopened.
+        if(activationUrl is not null){AddBrowserTab(NormalizeUserFacingUrl(activationUrl));return;}
+        // Otherwise the tabs SaveSession stored reopen in position order with the saved tab
+        // selected again; with no saved tabs the welcome page opens.
+        var saved=await sessions.RestoreAsync(PersonalProfileId);
+        object? selected=null;
+        foreach(var tab in saved){AddBrowserTab(tab.Url);if(tab.IsSelected)selected=Tabs.SelectedItem;}
+        if(selected is not null)Tabs.SelectedItem=selected;
+        if(saved.Count==0)AddBrowserTab(WelcomeUrl);
     }
 
     private async void ToggleTheme(object s,RoutedEventArgs e)
@@ -312,9 +319,10 @@ public sealed partial class MainWindow : Window
 
     private async void SaveSession(object s,WindowEventArgs e)
     {
-        // Only tabs with a WebView are saved, indexed in tab order. Auth and callback URLs are
-        // normalized so that restoring a session does not replay a sign-in step.
-        var tabs=Tabs.TabItems.OfType<TabViewItem>().Where(views.ContainsKey).Select((t,i)=>new SessionTab(NormalizeUserFacingUrl(views[t].Source?.ToString()??homeUrl),i,Tabs.SelectedItem==t)).ToList();
+        // Only tabs with a WebView are saved, indexed in tab order; Incognito tabs are left out, so
+        // their pages are neither written to disk nor reopened in the personal workspace. Auth and
+        // callback URLs are normalized so that restoring a session does not replay a sign-in step.
+        var tabs=Tabs.TabItems.OfType<TabViewItem>().Where(t=>views.ContainsKey(t)&&tabProfiles[t]!=BrowserProfileKind.Incognito).Select((t,i)=>new SessionTab(NormalizeUserFacingUrl(views[t].Source?.ToString()??homeUrl),i,Tabs.SelectedItem==t)).ToList();
         await sessions.SaveAsync(PersonalProfileId,tabs);
     }
 
@@ -389,7 +397,7 @@ public sealed partial class MainWindow : Window
             if(e.IsSuccess&&profile!=BrowserProfileKind.Incognito)await RefreshUnifiedInboxPulseAsync(web);
         };
         // Popups never open inside WebView2. Each one becomes a new MainWindow, which starts from
-        // the activation URL and a fresh session restore.
+        // the activation URL alone, not the saved session.
         web.CoreWebView2.NewWindowRequested += (s,e)=>{e.Handled=true;OpenBrowserWindow(e.Uri);};
         web.KeyDown += BrowserKeyDown;
         web.CoreWebView2.PermissionRequested+=(s,e)=>
