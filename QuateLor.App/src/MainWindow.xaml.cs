@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window
 
     private sealed class DefaultSearchProvider : ISearchProvider
     {
-        public Uri BuildSearchUri(string q)=>new("https://www.google.com/search?q="+Uri.EscapeDataString(q));
+        public Uri BuildSearchUri(string query)=>new("https://www.google.com/search?q="+Uri.EscapeDataString(query));
     }
 
     public MainWindow() : this(GetActivationUrl()) { }
@@ -311,10 +311,10 @@ public sealed partial class MainWindow : Window
 
     private static string? GetActivationUrl()
     {
-        var arguments=Environment.GetCommandLineArgs().Skip(1).FirstOrDefault();
+        var argument=Environment.GetCommandLineArgs().Skip(1).FirstOrDefault();
         // Only an absolute http or https URL in the first argument is accepted. Anything else is
         // ignored and the welcome page opens.
-        return Uri.TryCreate(arguments,UriKind.Absolute,out var uri)&&(uri.Scheme==Uri.UriSchemeHttps||uri.Scheme==Uri.UriSchemeHttp)?uri.ToString():null;
+        return Uri.TryCreate(argument,UriKind.Absolute,out var uri)&&(uri.Scheme==Uri.UriSchemeHttps||uri.Scheme==Uri.UriSchemeHttp)?uri.ToString():null;
     }
 
     private async void SaveSession(object s,WindowEventArgs e)
@@ -406,13 +406,13 @@ public sealed partial class MainWindow : Window
             // origin is HTTPS on portal.example, the tab's current page is under the conference
             // path, and the kind is camera or microphone. Every other permission kind is always
             // denied.
-            var pageSafe=Uri.TryCreate(e.Uri,UriKind.Absolute,out var pageUri)&&pageUri.Scheme==Uri.UriSchemeHttps&&pageUri.Host.Equals("portal.example",StringComparison.OrdinalIgnoreCase);
+            var originSafe=Uri.TryCreate(e.Uri,UriKind.Absolute,out var originUri)&&originUri.Scheme==Uri.UriSchemeHttps&&originUri.Host.Equals("portal.example",StringComparison.OrdinalIgnoreCase);
             // This checks the tab's top-level Source as well as e.Uri. A portal.example frame
             // embedded in some other page therefore cannot obtain media access, because the
             // top-level route must also be the conference path.
             var routeSafe=web.Source is { Scheme: "https", Host: var host, AbsolutePath: var path } && host.Equals("portal.example",StringComparison.OrdinalIgnoreCase) && path.StartsWith("/obnovia/apps/quatelor-conference/",StringComparison.OrdinalIgnoreCase);
-            var kind=e.PermissionKind is CoreWebView2PermissionKind.Microphone or CoreWebView2PermissionKind.Camera;
-            e.State=pageSafe&&routeSafe&&kind?CoreWebView2PermissionState.Allow:CoreWebView2PermissionState.Deny;
+            var mediaKind=e.PermissionKind is CoreWebView2PermissionKind.Microphone or CoreWebView2PermissionKind.Camera;
+            e.State=originSafe&&routeSafe&&mediaKind?CoreWebView2PermissionState.Allow:CoreWebView2PermissionState.Deny;
             Status.Text=e.State==CoreWebView2PermissionState.Allow?$"Conference {e.PermissionKind} enabled":$"Permission blocked: {e.PermissionKind}";
         };
         web.CoreWebView2.DownloadStarting+=(s,e)=>{Status.Text="Download intercepted — destination confirmation required";};
