@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
     private readonly string? activationUrl;
     private static readonly HashSet<MainWindow> openWindows = new();
     private readonly AppWindow appWindow;
-    private QuateLor.Core.BrowserProfileKind currentProfile;
+    private BrowserProfileKind currentProfile;
     private static readonly IReadOnlyDictionary<string,string> SiloRoutes = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase){{"SiloDrive","https://storage.portal.example/drive/"},{"SiloMail","https://mail.portal.example/?presentation=standalone&view=inbox"},{"SiloTalk","https://messenger.example/silomobile/?presentation=standalone&view=messages"},{"SiloDocs","https://portal.example/obnovia/writer.php"},{"SiloTV Cast","https://portal.example/silo-tv/?release=silotv2"},{"SiloWallet","https://coinvault.example/wallet.php"},{"Silo Developer","https://devportal.example/obnovia/app-registry.php"}};
     private const string WelcomeUrl = "https://silo.desktop/welcome.html";
     private readonly AddressParser parser = new(new DefaultSearchProvider());
@@ -419,7 +419,7 @@ public sealed partial class MainWindow : Window
         BrowserEmptyState.Visibility=Visibility.Collapsed;web.CoreWebView2.Navigate(url);
     }
 
-    private static Microsoft.UI.Xaml.Controls.IconSource SiloTabIcon()=>new BitmapIconSource{UriSource=new(Path.Combine(AppContext.BaseDirectory,"Assets","silodesktop-256.png"))};
+    private static IconSource SiloTabIcon()=>new BitmapIconSource{UriSource=new(Path.Combine(AppContext.BaseDirectory,"Assets","silodesktop-256.png"))};
 
     private static void RefreshTabIcon(TabViewItem tab,WebView2 web)
     {
@@ -566,7 +566,7 @@ public sealed partial class MainWindow : Window
         var dialog=new ContentDialog{Title="Find on page",Content=input,PrimaryButtonText="Find",CloseButtonText="Cancel",XamlRoot=Content.XamlRoot};
         // The query is JSON-serialized so that quotes and backslashes in the input cannot break
         // out of the script string.
-        if(await dialog.ShowAsync()==ContentDialogResult.Primary)await web.ExecuteScriptAsync($"window.find({System.Text.Json.JsonSerializer.Serialize(input.Text)})");
+        if(await dialog.ShowAsync()==ContentDialogResult.Primary)await web.ExecuteScriptAsync($"window.find({JsonSerializer.Serialize(input.Text)})");
     }
 
     /// <summary>

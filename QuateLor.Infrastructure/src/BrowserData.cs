@@ -20,7 +20,6 @@ public static class ProfileStoragePaths
 
 public sealed class BrowserDatabase(string connectionString)
 {
-    private readonly string _connectionString = connectionString;
     /// <summary>
     /// Every statement uses IF NOT EXISTS, so running this on an existing database adds only
     /// missing tables and indexes and leaves data alone.
@@ -47,7 +46,7 @@ public sealed class BrowserDatabase(string connectionString)
     /// </summary>
     public SqliteConnection Open()
     {
-        var c = new SqliteConnection(_connectionString);
+        var c = new SqliteConnection(connectionString);
         c.Open();
         return c;
     }
