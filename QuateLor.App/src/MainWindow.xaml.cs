@@ -185,14 +185,14 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private void InterleavePulseItems(IReadOnlyList<PulseItem> inbox)
     {
-        var announcements=pulseItems.Where(item=>item.Category is "NEWS" or "MARKETS").ToList();
+        var feedItems=pulseItems.Where(item=>item.Category is "NEWS" or "MARKETS").ToList();
         var branding=pulseItems.Where(item=>item.Category is "SILO" or "SILOTV").ToList();
         var ordered=new List<PulseItem>();
         if(branding.Count>0)ordered.Add(branding[0]);
-        for(int i=0;i<Math.Max(inbox.Count,announcements.Count);i++)
+        for(int i=0;i<Math.Max(inbox.Count,feedItems.Count);i++)
         {
             if(i<inbox.Count)ordered.Add(inbox[i]);
-            if(i<announcements.Count)ordered.Add(announcements[i]);
+            if(i<feedItems.Count)ordered.Add(feedItems[i]);
         }
         ordered.AddRange(branding.Skip(1));
         pulseItems.Clear();
